@@ -59,7 +59,7 @@ namespace ElvoVia
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            return encoding.GetBytes(str + "\0");
         }
 
         public static int open(int _theSERVERport)

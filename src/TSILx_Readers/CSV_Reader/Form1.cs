@@ -351,6 +351,7 @@ namespace ElvoVia
 
 				if ( flgSERVERSok )
 				{
+					TSILxDataWriter.close();
 				}
 
 					// Wait Until Threads Shutdown
