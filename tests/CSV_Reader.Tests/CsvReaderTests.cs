@@ -112,6 +112,28 @@ public class CsvReaderTests : IDisposable
 	}
 
 	[Fact]
+	public void TheWindowShowsTheConfigurationThePacketCountAndTheValues ()
+	{
+		// A control touched from a thread other than the window's now throws
+		Control.CheckForIllegalCrossThreadCalls = true;
+		using (CsvReader reader = Start (41090))
+		{
+			reader.Show ();
+			Control status = reader.Controls.Find ("tbxSTATUSarea", true)[0];
+			ListView list = (ListView) reader.Controls.Find ("lvREFRESHlist", true)[0];
+			for (int waits = 0; waits < 500 && (status.Text == "" || list.Items[0].SubItems.Count < 3); waits++)
+			{
+				Application.DoEvents ();
+				Thread.Sleep (10);
+			}
+			Assert.Contains ("Multicast Period = 50", reader.Controls.Find ("tbxCONFIGarea", true)[0].Text);
+			Assert.StartsWith ("Data Packets", status.Text);
+			Assert.Contains (list.Items[0].SubItems[1].Text, new[] { "1.5", "2.5", "3.5" });
+			Assert.Equal ("ok", list.Items[0].SubItems[2].Text);
+		}
+	}
+
+	[Fact]
 	public void ShutdownStopsTheNameServerAndClosesTheWriter ()
 	{
 		CsvReader reader = Start (41030);

@@ -191,8 +191,10 @@ namespace ElvoVia
 			istatus = OnInitializeDataServers();
 			CMOEtools.sleep (199);
 
-			// Start  Threads
+			// Start  Threads (The Refresh Thread Posts Display Updates To This Window)
 			// ----------------------------------------------------------------
+			CreateHandle();
+
 			lpUPDATEthread = new Thread (new ThreadStart (UPDATE_Thread));
 			lpUPDATEthread.Name = "Itemx Simulation";
 			lpUPDATEthread.Priority = ThreadPriority.AboveNormal;
@@ -966,7 +968,8 @@ namespace ElvoVia
 			theSTATUScntr = 0;
 			theSTATUSlimit = OnStatusDisplayLimit (theMCASTperiod);
 
-			OnUpdateConfigDisplay();
+			if ( IsHandleCreated )
+				BeginInvoke (new MethodInvoker (OnUpdateConfigDisplay));
 			CMOEtools.sleep (0);
 
 			for( ; ; )
@@ -992,18 +995,22 @@ namespace ElvoVia
 
 				if ( theUPDATEcntr > theUPDATElimit )
 				{
-					// Refresh User Interface
+					// Refresh User Interface (On The Thread That Owns The Window)
 	                // ------------------------------------------------------------
 					theUPDATEcntr = 0;
 
-					for (int vh=0; vh<lvREFRESHlist.Items.Count; vh++)
-					{
-						while ( lvREFRESHlist.Items[vh].SubItems.Count > 1 )
-							lvREFRESHlist.Items[vh].SubItems.RemoveAt (1);
+					if ( IsHandleCreated )
+						BeginInvoke ((MethodInvoker) delegate
+						{
+							for (int vh=0; vh<lvREFRESHlist.Items.Count; vh++)
+							{
+								while ( lvREFRESHlist.Items[vh].SubItems.Count > 1 )
+									lvREFRESHlist.Items[vh].SubItems.RemoveAt (1);
 
-						lvREFRESHlist.Items[vh].SubItems.Add (theTAGtable[vh].theREAL4value.ToString());
-						lvREFRESHlist.Items[vh].SubItems.Add (theTAGtable[vh].lpSTATUSvalue);
-					}
+								lvREFRESHlist.Items[vh].SubItems.Add (theTAGtable[vh].theREAL4value.ToString());
+								lvREFRESHlist.Items[vh].SubItems.Add (theTAGtable[vh].lpSTATUSvalue);
+							}
+						});
 				}
 
 				// Packetize And Broadcast Data Updates
@@ -1032,7 +1039,8 @@ namespace ElvoVia
 				if ( theSTATUScntr > theSTATUSlimit )
 				{
 					theSTATUScntr = 0;
-					OnUpdateStatusDisplay();
+					if ( IsHandleCreated )
+						BeginInvoke (new MethodInvoker (OnUpdateStatusDisplay));
 
 					if (flgDEEPdebug)
 					{
