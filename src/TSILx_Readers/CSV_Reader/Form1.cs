@@ -105,7 +105,6 @@ namespace ElvoVia
 		{
 			// Configure For CVT Interface
 			// ----------------------------------------------------------------
-			int  istatus = 0;
 			string ls = "Message From CSV-Reader";
 			string subsysID = "CSV Reader-MCAST";
 
@@ -188,7 +187,7 @@ namespace ElvoVia
 
 			// Configure Server For Multicast Data Distribution
 			// ----------------------------------------------------------------
-			istatus = OnInitializeDataServers();
+			OnInitializeDataServers();
 			CMOEtools.sleep (199);
 
 			// Start  Threads (The Refresh Thread Posts Display Updates To This Window)
@@ -938,7 +937,7 @@ namespace ElvoVia
 		{
 			for( ; ; )
 			{
-				int estatus = OnParseDataSource();
+				OnParseDataSource();
 
 				System.Threading.Thread.Sleep(100);
 
@@ -954,7 +953,6 @@ namespace ElvoVia
 		// ------------------------------------------------------------------------
 		private void REFRESH_Thread()
 		{
-			int pkt1Length;
 			int bufLENGTH, theMCASTsize;
 			float vf;
 			byte[] theVALUEstring;
@@ -990,7 +988,7 @@ namespace ElvoVia
 					theVALUEstring = CMOEtools.StrToByteArray (mst);
 
 					// Set Value In Buffer
-					pkt1Length = elronex_tcpip_data_set_value (vs, theVALUEstring);
+					elronex_tcpip_data_set_value (vs, theVALUEstring);
 				}
 
 				if ( theUPDATEcntr > theUPDATElimit )
@@ -1020,10 +1018,9 @@ namespace ElvoVia
 					byte[] lpOUTbuffer = new byte[16000];
 
 					// Fetch Data Set From Buffer
-					pkt1Length = elronex_tcpip_data_get_buffer (lpOUTbuffer);
+					bufLENGTH = elronex_tcpip_data_get_buffer (lpOUTbuffer);
 					CMOEtools.sleep (0);
 
-					bufLENGTH = pkt1Length;
 					theMCASTsize = TSILxDataWriter.send_byte_array (lpOUTbuffer, bufLENGTH);
 
 					dataPACKETcntr++;
@@ -1044,7 +1041,7 @@ namespace ElvoVia
 
 					if (flgDEEPdebug)
 					{
-						msg = "  DEBUG - Update; Length = " + pkt1Length;
+						msg = "  DEBUG - Update; Length = " + bufLENGTH;
 						CMOEtools.LogIt (msg);
 
 						msg = "  DEBUG - Update; SIZE = " + theMCASTsize;
@@ -1076,7 +1073,7 @@ namespace ElvoVia
 			{
 				// Configure And Open Multicast WRITER Interface
 				// ----------------------------------------------------------------
-				int  istatus5 = TSILxDataWriter.open (mcastSERVERport, mcastSERVERaddr, mcastIFaddr);
+				TSILxDataWriter.open (mcastSERVERport, mcastSERVERaddr, mcastIFaddr);
 
 				CMOEtools.sleep (0);
 
@@ -1107,7 +1104,7 @@ namespace ElvoVia
 				else
 					useTCPIPifaddr = true;
 
-				int  istatus6 = TSILxNameServer.open (tcpipSERVERport);
+				TSILxNameServer.open (tcpipSERVERport);
 
 				if ( useTCPIPifaddr )
 					TSILxNameServer.set_interface_address (tcpipSERVERhost);
@@ -1118,7 +1115,6 @@ namespace ElvoVia
 			while ( present & opened)
 			{
 				int vs;
-				int udpSIZE = 0;
 				int tagCNT = 0;
 
 				CMOEtools.sleep (0);
@@ -1143,7 +1139,7 @@ namespace ElvoVia
 				CMOEtools.sleep (25);
 
 				elronex_tcpip_data_set_size (tagCNT);
-				udpSIZE = TSILxNameServer.start();
+				TSILxNameServer.start();
 				flgSERVERSrunning = true;
 
 				ls = "The Name Server is Accepting Client Requests";
