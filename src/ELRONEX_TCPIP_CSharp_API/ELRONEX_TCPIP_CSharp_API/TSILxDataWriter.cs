@@ -147,13 +147,13 @@ namespace ElvoVia
         public void log_it(string _text)
         {
             byte[] lpMSG = TSILxDataWriter.StrToByteArray(_text);
-            int iRV = TSILxDataWriter.elronex_tcpip_log_it(lpMSG);
+            TSILxDataWriter.elronex_tcpip_log_it(lpMSG);
         }
 
         public void log_error(string _text)
         {
             byte[] lpMSG = TSILxDataWriter.StrToByteArray(_text);
-            int iRV = TSILxDataWriter.elronex_tcpip_log_error(lpMSG);
+            TSILxDataWriter.elronex_tcpip_log_error(lpMSG);
         }
     }
 }

@@ -169,13 +169,13 @@ namespace ElvoVia
         public void log_it(string _text)
         {
             byte[] lpMSG = TSILxNameServer.StrToByteArray(_text);
-            int iRV = TSILxNameServer.elronex_tcpip_log_it(lpMSG);
+            TSILxNameServer.elronex_tcpip_log_it(lpMSG);
         }
 
         public void log_error(string _text)
         {
             byte[] lpMSG = TSILxNameServer.StrToByteArray(_text);
-            int iRV = TSILxNameServer.elronex_tcpip_log_error(lpMSG);
+            TSILxNameServer.elronex_tcpip_log_error(lpMSG);
         }
     }
 }
