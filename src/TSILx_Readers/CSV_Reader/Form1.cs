@@ -689,7 +689,7 @@ namespace ElvoVia
 			// User Interface Variables
 			float defaultVALUE = 8.00F;
 			string theITEMname  = "Default";
-			string theITEMvalue = "Default";
+			string theTAGname   = "Default";
 
 			string[] tagFORMATarray = new string[4];
 
@@ -704,9 +704,9 @@ namespace ElvoVia
 			for (den=0; den<theITEMScount; den++)
 			{
 				theITEMname = lpNAMESarray[den];
-				theITEMvalue = CMOEtools.remove_char (theITEMname, ' ');
+				theTAGname = CMOEtools.remove_char (theITEMname, ' ');
 
-				theTAGtable[den] = new ITEM_DEF (theITEMvalue, den, defaultVALUE);
+				theTAGtable[den] = new ITEM_DEF (theTAGname, den, defaultVALUE);
 			}
 
 			CMOEtools.sleep (0);
